@@ -95,7 +95,7 @@ namespace Mineuchi
             // button shows it live.
             var toggleCommand = new Command_Toggle
             {
-                hotKey = KeyCode.None,
+                hotKey = null,
                 defaultLabel = "미누치", defaultDesc = "무사가 땅에 꽂은 칼을 뽑지 못하면 자결한다는 의미로, 최대한의 실력을 발휘하지 못하면 부끄러운 일이라는 훈계가 담겨 있었다. 가능하면 몽둥이를 사용하지만, 몽둥이가 없을 경우 맨손으로 싸운다.\n\n무사가 칼을 뽑을 때마다 그 칼이 무언가의 생명을 삼키는 것은 당연한 일이니, 사람이라는 미숙한 재료를 소중히 다루어 지속적으로 살려두는 것이 현명하지 않을까 말하고 싶다.",
                 icon = MineuchiTex.MineuchiIcon,
                 isActive = delegate { return comp.isActive; },
