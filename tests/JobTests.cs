@@ -46,10 +46,10 @@ public class JobTests
     static List<Hediff> Blow(Pawn attacker, Pawn target, float amount) =>
         target.TakeDamage(new DamageInfo(DamageDefOf.Blunt, amount, attacker)).hediffs;
 
-    // Leaves every part but the core with the given health.
+    // Leaves each safe part with the given health.
     static void Injure(Pawn target, float health)
     {
-        foreach (var part in target.RaceProps.body.AllParts.Where(p => !p.IsCorePart))
+        foreach (var part in target.RaceProps.body.AllParts.Where(p => !p.IsCorePart && p.depth == 0 && p.height != BodyPartHeight.Top))
             target.health.AddHediff(new Hediff_Injury { def = DefDatabase<HediffDef>.GetNamed("Bruise"), Severity = part.def.hitPoints - health }, part);
     }
 
