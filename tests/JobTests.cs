@@ -169,7 +169,7 @@ public class JobTests
         float first = Knockdown(target).Severity;
         Assert.InRange(first, 0.2f, 0.6f);
         while (Knockdown(target).Severity == first) Blow(attacker, target, 0.1f);
-        Assert.True(Knockdown(target).Severity > first);
+        Assert.InRange(Knockdown(target).Severity, first + 0.2f, 1f);
         Assert.Single(target.health.hediffSet.hediffs, h => h.def == MineuchiDefOf.Mineuchi_Knockdown);
         for (int i = 0; i < 30; i++) Blow(attacker, wolf, 0.1f);
         Assert.Null(Knockdown(wolf));
