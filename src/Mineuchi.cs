@@ -135,11 +135,9 @@ namespace Mineuchi
             // The penalty is 0.4 minus 1% per melee level, clamped to 0..1. Level 10 gives 0.3, so
             // hit chance is multiplied by 0.7. Level 20 gives 0.2 and a 0.8 multiplier. From level
             // 40 the penalty is 0 and accuracy is unchanged.
-            float PadSomewhere = Mathf.Clamp01(0.4f - melee * 0.01f);
+            float penalty = Mathf.Clamp01(0.4f - melee * 0.01f);
 
-            float weightOfPad = 1f - PadSomewhere;
-
-            __result *= weightOfPad;
+            __result *= 1f - penalty;
         }
     }
 
