@@ -168,10 +168,10 @@ namespace Mineuchi
                 if (blunt.Sum(v => v.GetSelectionWeight(null)) > 0) __result.AddRange(blunt);
                 else
                 {
-                    var dt = blunt.Select(v => v.verb).ToList();
+                    var bluntVerbs = blunt.Select(v => v.verb).ToList();
                     foreach (var v in blunt)
                     {
-                        __result.Add(new VerbEntry(v.verb, __instance.Pawn, dt, 0f));
+                        __result.Add(new VerbEntry(v.verb, __instance.Pawn, bluntVerbs, 0f));
                     }
                 }
             }
