@@ -280,10 +280,10 @@ namespace Mineuchi
             {
                 foreach (var tag in part.def.tags)
                 {
-                    var prefix = tag.defName;
-                    if (prefix == "ConsciousnessSource" || prefix == "BloodPumpingSource" || prefix == "BreathingSource" ||
-                        prefix == "MetabolismSource" || prefix == "BloodFiltrationSource" || prefix == "BreathingPathway" || prefix == "EatingPathway" ||
-                        prefix == "Spine")
+                    var tagName = tag.defName;
+                    if (tagName == "ConsciousnessSource" || tagName == "BloodPumpingSource" || tagName == "BreathingSource" ||
+                        tagName == "MetabolismSource" || tagName == "BloodFiltrationSource" || tagName == "BreathingPathway" || tagName == "EatingPathway" ||
+                        tagName == "Spine")
                         return false;
                 }
             }
@@ -296,9 +296,9 @@ namespace Mineuchi
             if (part == null || part.def.tags == null) return false;
             foreach (var tag in part.def.tags)
             {
-                var prefix = tag.defName;
+                var tagName = tag.defName;
                 // A tag whose name contains Moving, or is exactly Pelvis, marks a mobility part.
-                if (prefix.Contains("Moving") || prefix == "Pelvis") return true;
+                if (tagName.Contains("Moving") || tagName == "Pelvis") return true;
             }
             return false;
         }
