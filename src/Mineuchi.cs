@@ -369,9 +369,9 @@ namespace Mineuchi
                 {
                     // The added severity is 1% per level plus a random 0 to 2% per level, so melee
                     // 10 adds between 0.1 and 0.3.
-                    float baseHandicapSeverity = melee * 0.01f;
-                    float addLevelBar = Rand.Range(0f, melee * 0.02f);
-                    float newKnockdown = baseHandicapSeverity + addLevelBar;
+                    float baseSeverity = melee * 0.01f;
+                    float extraSeverity = Rand.Range(0f, melee * 0.02f);
+                    float newKnockdown = baseSeverity + extraSeverity;
                     // An existing knockdown grows by the new amount, so repeated hits stack.
                     // Otherwise a new one is added at that amount.
                     var existing = pawn.health.hediffSet.GetFirstHediffOfDef(MineuchiDefOf.Mineuchi_Knockdown);
