@@ -254,23 +254,23 @@ namespace Mineuchi
             // is excluded too. Matching ignores case and finds the text anywhere in a def name.
             for (BodyPartRecord cur = part; cur != null; cur = cur.parent)
             {
-                var prt = cur.def.defName;
-                if (prt.IndexOf("head", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    prt.IndexOf("neck", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    prt.IndexOf("brain", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    prt.IndexOf("skull", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    prt.IndexOf("jaw", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    prt.IndexOf("nose", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    prt.IndexOf("ear", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    prt.IndexOf("eye", StringComparison.OrdinalIgnoreCase) >= 0)
+                var partName = cur.def.defName;
+                if (partName.IndexOf("head", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    partName.IndexOf("neck", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    partName.IndexOf("brain", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    partName.IndexOf("skull", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    partName.IndexOf("jaw", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    partName.IndexOf("nose", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    partName.IndexOf("ear", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    partName.IndexOf("eye", StringComparison.OrdinalIgnoreCase) >= 0)
                     return false;
 
                 if (cur.groups != null) foreach (var g in cur.groups)
                     {
-                        var grp = g.defName;
-                        if (grp.IndexOf("head", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            grp.IndexOf("neck", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            grp.IndexOf("teeth", StringComparison.OrdinalIgnoreCase) >= 0)
+                        var groupName = g.defName;
+                        if (groupName.IndexOf("head", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                            groupName.IndexOf("neck", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                            groupName.IndexOf("teeth", StringComparison.OrdinalIgnoreCase) >= 0)
                             return false;
                     }
             }
